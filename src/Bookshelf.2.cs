@@ -62,7 +62,7 @@ internal partial class Bookshelf : Form, IMessageFilter
             // Scale runs on every save; theme and language are reapplied only when they changed,
             // since both walk or relabel the whole window.
             Scale(Array.IndexOf(CardScales, catalog.CardScale));
-            if (catalog.ThemeIndex != previous.ThemeIndex) ApplyCatalogTheme(Catalog.Palettes[catalog.ThemeIndex]);
+            if (catalog.ThemeIndex != previous.ThemeIndex) ApplyCatalogTheme(AppPalette.Options[catalog.ThemeIndex]);
             if (catalog.English != previous.English) ApplyLanguage();
             // SwitchSection rebuilds the current view so new scale, theme and text show up before
             // the page closes.

@@ -24,6 +24,21 @@ internal static class ShelfStyle {
     return Colors[shelf.ColorIndex >= 0 && shelf.ColorIndex < Colors.Length ? shelf.ColorIndex : 0];
   }
   public static string[] Tags(bool english) { return english ? EnglishTags : RussianTags; }
+  /// <summary>
+  /// The colour that a shelf with this colour index is drawn in, shown as the editor's swatch.
+  /// </summary>
+  public static Color Backing(bool english, int colorIndex) { return ColorFor(new Shelf { ColorIndex = colorIndex }); }
+  /// <summary>
+  /// A preset name in either language becomes its index, empty text means no tag, and any other
+  /// text is kept as the shelf's own tag.
+  /// </summary>
+  public static void ApplyTag(Shelf shelf, string text, bool english) {
+    string tag = (text ?? "").Trim();
+    int preset = Array.FindIndex(Tags(english), name => string.Equals(name, tag, StringComparison.CurrentCultureIgnoreCase));
+    if (preset < 0) preset = Array.FindIndex(Tags(!english), name => string.Equals(name, tag, StringComparison.CurrentCultureIgnoreCase));
+    shelf.TagIndex = Math.Max(0, preset);
+    shelf.CustomTag = preset < 0 && tag.Length > 0 ? tag : null;
+  }
   public static string TagFor(Shelf shelf, bool english) {
     if (!string.IsNullOrWhiteSpace(shelf.CustomTag)) return shelf.CustomTag;
     string[] tags = Tags(english);
