@@ -19,8 +19,12 @@ internal sealed class Harness : IDisposable {
         Directory.CreateDirectory(Folder);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
         CatalogFile = Path.Combine(Folder, "shelves.xml");
-        if (catalog != null) Catalog.Save(CatalogFile, catalog);
-        if (open) { Form = new Bookshelf(CatalogFile); Form.Show(); Pump(); }
+        if (open) Open(catalog ?? new BookCatalog());
+    }
+
+    public void Open(BookCatalog catalog) {
+        Catalog.Save(CatalogFile, catalog);
+        Form = new Bookshelf(CatalogFile); Form.Show(); Pump();
     }
 
     public string Pdf(string name, int pages = 1) {
@@ -94,16 +98,21 @@ internal sealed class Harness : IDisposable {
 internal sealed class Dialogs : IDisposable {
     private readonly Timer timer = new Timer { Interval = 60 };
     private readonly Queue<Action<Form>> answers;
+    private Form last;
     public readonly List<string> Seen = new List<string>();
 
     public Dialogs(params Action<Form>[] answers) {
         this.answers = new Queue<Action<Form>>(answers);
         timer.Tick += (sender, args) => {
             Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Modal && form.Visible);
-            if (dialog == null || this.answers.Count == 0) return;
+            if (dialog == null || this.answers.Count == 0 || dialog == last) return;
             FieldInfo message = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
             Seen.Add(message != null ? (string)message.GetValue(dialog) : dialog.Text);
-            this.answers.Dequeue()(dialog);
+            // The answer runs after this tick, because Mono does not tick a timer again while its
+            // handler runs, and an answer may open the next dialog.
+            Action<Form> answer = this.answers.Dequeue();
+            last = dialog;
+            dialog.BeginInvoke((Action)(() => answer(dialog)));
         };
         timer.Start();
     }
