@@ -20,6 +20,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
     private string[] sortOptions;
     private float cardScale = 1f;
     private Font bookCardFont;
+    private readonly Font tileFont = UiFont(10, FontStyle.Bold);
     private Bitmap shelfRowBitmap;
     private readonly HashSet<string> selectedBooks = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     private readonly List<HomeEntry> selectedHomeEntries = new List<HomeEntry>();
@@ -410,7 +411,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
             graphics.DrawImage(cover, place);
             left = place.Right + 12;
         }
-        TextRenderer.DrawText(graphics, catalog.TitleOf(tile.File), UiFont(10, FontStyle.Bold), new Rectangle(left, 14, tile.Width - left - 12, card.Height - 18),
+        TextRenderer.DrawText(graphics, catalog.TitleOf(tile.File), tileFont, new Rectangle(left, 14, tile.Width - left - 12, card.Height - 18),
             Ink, TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
     }
 
