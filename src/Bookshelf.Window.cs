@@ -173,7 +173,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
         Controls.AddRange(new Control[] { libraryContent, sidebar, titleBar });
 
         ApplyLanguage();
-        RefreshShelves(-1);
+        list.Items.AddRange(shelves.ToArray());
         SwitchSection(0);
         Application.AddMessageFilter(this);
     }
@@ -304,8 +304,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
             tile.Size = new Size(tile.Wide ? TileWidth * 2 + TileGap : TileWidth, TileHeight);
             tile.Margin = new Padding(0, 0, TileGap, TileGap);
             tile.AllowDrop = true;
-            tile.Selected = chosen.Contains((object)tile.Shelf ?? tile.File);
-            if (tile.Selected) selectedHomeEntries.Add(tile);
+            if (chosen.Contains((object)tile.Shelf ?? tile.File)) selectedHomeEntries.Add(tile);
             if (tile.Shelf != null) tile.ContextMenuStrip = shelfMenu;
             tile.Paint += (sender, args) => PaintTile(tile, args.Graphics);
             tile.MouseDown += (sender, args) => PressTile(tile, args);
@@ -337,12 +336,12 @@ internal partial class Bookshelf : Form, IMessageFilter {
     private void PressTile(HomeEntry tile, MouseEventArgs args) {
         pressed = args.Location;
         bool add = viewSection == 0 && (ModifierKeys & Keys.Control) != 0;
-        if (add && tile.Selected) selectedHomeEntries.Remove(tile);
-        else if (!tile.Selected || !add) {
+        if (add && selectedHomeEntries.Contains(tile)) selectedHomeEntries.Remove(tile);
+        else {
             if (!add) selectedHomeEntries.Clear();
             selectedHomeEntries.Add(tile);
         }
-        foreach (HomeEntry entry in homeShelves.Controls.OfType<HomeEntry>()) { entry.Selected = selectedHomeEntries.Contains(entry); entry.Invalidate(); }
+        homeShelves.Invalidate(true);
         if (tile.Shelf != null) list.SelectedIndex = shelves.IndexOf(tile.Shelf);
     }
 
@@ -392,15 +391,16 @@ internal partial class Bookshelf : Form, IMessageFilter {
     }
 
     private void PaintTile(HomeEntry tile, Graphics graphics) {
+        bool selected = selectedHomeEntries.Contains(tile);
         if (tile.Shelf != null) {
-            list.PaintShelfWidget(graphics, tile.ClientRectangle, tile.Shelf, homeShelves.BackColor, tile == dropTile, tile.Selected, 1, tile.Wide);
+            list.PaintShelfWidget(graphics, tile.ClientRectangle, tile.Shelf, homeShelves.BackColor, tile == dropTile, selected, 1, tile.Wide);
             return;
         }
         graphics.Clear(homeShelves.BackColor);
         Rectangle card = new Rectangle(4, 5, tile.Width - 9, tile.Height - 11);
         using (GraphicsPath body = ShelfStyle.Rounded(card, 11))
-        using (SolidBrush fill = new SolidBrush(ShelfStyle.Mix(CardPaper, Accent, tile == dropTile ? .32 : tile.Selected ? .18 : .06)))
-        using (Pen border = new Pen(tile.Selected || tile == dropTile ? Accent : palette.Border, tile.Selected ? 2 : 1)) {
+        using (SolidBrush fill = new SolidBrush(ShelfStyle.Mix(CardPaper, Accent, tile == dropTile ? .32 : selected ? .18 : .06)))
+        using (Pen border = new Pen(selected || tile == dropTile ? Accent : palette.Border, selected ? 2 : 1)) {
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             graphics.FillPath(fill, body); graphics.DrawPath(border, body);
         }
@@ -525,7 +525,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
         switch (sortIndex) {
             case 1: shown = shown.OrderBy(catalog.TitleOf, text); break;
             case 2: shown = shown.OrderBy(file => AuthorOf(file).Length == 0).ThenBy(AuthorOf, text).ThenBy(catalog.TitleOf, text); break;
-            case 3: shown = shown.OrderByDescending(file => place(catalog.LibraryBooks, file) == int.MaxValue ? -1 : place(catalog.LibraryBooks, file)); break;
+            case 3: shown = shown.OrderByDescending(file => catalog.LibraryBooks.FindIndex(item => BookCatalog.Same(item, file))); break;
             case 4: shown = shown.OrderByDescending(catalog.TitleOf, text); break;
             case 5: shown = shown.OrderBy(file => place(catalog.LibraryBooks, file)); break;
             case 6: shown = shown.OrderBy(file => GenreOf(file).Length == 0).ThenBy(GenreOf, text).ThenBy(catalog.TitleOf, text); break;

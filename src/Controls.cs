@@ -56,6 +56,6 @@ internal class BookCardPanel : Panel {
 internal class HomeEntry : Control {
     public Shelf Shelf;
     public string File;
-    public bool Selected, Wide;
+    public bool Wide;
     public HomeEntry() { DoubleBuffered = true; Cursor = Cursors.Hand; }
 }
