@@ -475,7 +475,7 @@ internal partial class Bookshelf : Form, IMessageFilter
             if (!Commit(() => { }, wasListed, closeEditor))
             {
                 if (previous == null) shelves.RemoveAt(shelfIndex);
-                else shelves[shelfIndex] = previous;
+                else shelves[shelfIndex] = shelf = previous;
             }
         };
         dialog.Controls.AddRange(new Control[] { swatch, tagHint, showOnHome, save, cancel });

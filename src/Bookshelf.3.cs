@@ -45,7 +45,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
             disk.CheckedChanged += (s, e) => update();
             ok.Click += (s, e) => {
                 bool wasFocused = input.Focused;
-                bool renamed = false;
+                string renamed = null;
                 RenameAndCommit(() => {
                     if (!shelf.Checked && !disk.Checked) {
                         throw new InvalidOperationException(T("Выберите, где менять название.", "Choose title destinations."));
@@ -111,12 +111,12 @@ internal partial class Bookshelf : Form, IMessageFilter {
 								throw;
 							}
 						}
-                        renamed = true;
+                        renamed = newFile;
                         }
                     } else {
                         catalog.SetTitle(file, title);
                     }
-                }, file, renamed ? file : null, list.SelectedIndex, new Action[] { null, () => {
+                }, file, () => renamed, list.SelectedIndex, new Action[] { null, () => {
                     dialog.DialogResult = DialogResult.OK;
                     dialog.Close();
                 } }, () => {

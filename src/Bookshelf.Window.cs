@@ -476,9 +476,10 @@ internal partial class Bookshelf : Form, IMessageFilter {
         finally { deleteDialogOpen = false; }
     }
 
-    private void RenameAndCommit(Action change, string file, string renamedFile, int selected, Action[] after, Action failed) {
+    private void RenameAndCommit(Action change, string file, Func<string> renamedFile, int selected, Action[] after, Action failed) {
         try {
-            Commit(change, selected, () => { foreach (Action action in after) if (action != null) action(); });
+            // A failed save puts the catalog back, so a file already renamed on disk goes back too.
+            if (!Commit(change, selected, () => { foreach (Action action in after) if (action != null) action(); }) && renamedFile() != null) File.Move(renamedFile(), file);
         } catch (Exception error) when (error is InvalidOperationException || error is IOException || error is UnauthorizedAccessException) {
             MessageBox.Show(this, error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             if (failed != null) failed();
