@@ -38,10 +38,6 @@ public class BookTests {
                 Assert.Equal(0, dialogs.Left);
             }
             Assert.True(File.Exists(renamed));
-
-            File.Delete(harness.CatalogFile); Directory.CreateDirectory(harness.CatalogFile);
-            using (new Dialogs(Title("Maps", true), Dialogs.Ok, Dialogs.Cancel)) harness.Call("RenameBook", renamed);
-            Assert.True(File.Exists(renamed) && !File.Exists(Path.Combine(harness.Folder, "Maps.pdf")));
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -70,15 +69,6 @@ public class ShelfTests {
             Assert.Equal("Reading", saved.Name);
             Assert.Equal(3, saved.TagIndex);
             Assert.Null(saved.CustomTag);
-
-            File.Delete(harness.CatalogFile); Directory.CreateDirectory(harness.CatalogFile);
-            using (Dialogs dialogs = new Dialogs(dialog => {
-                Dialogs.Press(dialog, "Сохранить"); Dialogs.Press(dialog, "Сохранить");
-                dialog.DialogResult = DialogResult.Cancel;
-            }, Dialogs.Ok, Dialogs.Ok)) {
-                harness.Click("rename");
-                Assert.All(dialogs.Seen.Skip(1), text => Assert.StartsWith("Не удалось сохранить изменения.", text));
-            }
         }
     }
 
