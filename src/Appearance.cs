@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Diagnostics;
-using System.Drawing.Text;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using System.Xml.XPath;
-using System.Xml.Serialization;
 
 internal static class ShelfStyle {
   private static readonly Color[] Colors = new Color[] {
@@ -155,7 +152,7 @@ internal sealed class AppPalette {
   }
 }
 
-internal sealed class ShelfList : System.Windows.Forms.ListBox {
+internal sealed class ShelfList : ListBox {
   public bool Dark { get; set; }
   public AppPalette Palette { get; set; }
   public bool English { get; set; }
@@ -173,7 +170,7 @@ internal sealed class ShelfList : System.Windows.Forms.ListBox {
   private int animatedIndex = -1, dropIndex = -1;
 
   public ShelfList() {
-    DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed; ItemHeight = 122;
+    DrawMode = DrawMode.OwnerDrawFixed; ItemHeight = 122;
     AccessibleName = "Полки";
     Cursor = Cursors.Hand;
     animation.Tick += delegate {

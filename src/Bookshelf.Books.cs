@@ -228,7 +228,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
         // with code 0.
         using (Mutex mutex = LibraryLocations.OpenSharedMutex(out first)) {
             if (!first) {
-                System.Windows.Forms.MessageBox.Show("Библиотека уже открыта.", "Библиотека");
+                MessageBox.Show("Библиотека уже открыта.", "Библиотека");
                 return 0;
             }
             try {
@@ -240,7 +240,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
                     update = form.pendingUpdate;
                 }
             } catch (Exception ex) {
-                System.Windows.Forms.MessageBox.Show("Не удалось запустить «Библиотеку».\n" + ex.Message, "Библиотека");
+                MessageBox.Show("Не удалось запустить «Библиотеку».\n" + ex.Message, "Библиотека");
                 return 1;
             } finally {
                 // The mutex is released in every case, including a failed start, so a later launch
@@ -254,7 +254,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
             try {
                 Process.Start(update);
             } catch (Exception ex) {
-                System.Windows.Forms.MessageBox.Show(ex.Message, "Библиотека");
+                MessageBox.Show(ex.Message, "Библиотека");
                 return 1;
             }
         }
