@@ -258,11 +258,11 @@ internal sealed class ShelfList : ListBox {
             // The chip is at least 26 px wide and is capped at the card's inner width.
             int chipWidth = Math.Min(widget.Width - 26,
               Math.Max(26, TextRenderer.MeasureText(tag, Font).Width + 14));
-            Rectangle role = new Rectangle(title.X, y, chipWidth, 22);
+            Rectangle chip = new Rectangle(title.X, y, chipWidth, 22);
             using (SolidBrush tagFill = new SolidBrush(ShelfStyle.Mix(fill, label, .19)))
-            using (GraphicsPath tagPath = ShelfStyle.Rounded(role, 10)) graphics.FillPath(tagFill, tagPath);
-            role = Rectangle.Inflate(role, -6, 0);
-            TextRenderer.DrawText(graphics, tag, Font, role, text,
+            using (GraphicsPath tagPath = ShelfStyle.Rounded(chip, 10)) graphics.FillPath(tagFill, tagPath);
+            chip = Rectangle.Inflate(chip, -6, 0);
+            TextRenderer.DrawText(graphics, tag, Font, chip, text,
               TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine |
               TextFormatFlags.VerticalCenter);
             y += 24;
@@ -274,14 +274,14 @@ internal sealed class ShelfList : ListBox {
               description, ShelfStyle.Mix(text, fill, .28),
               TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
           }
-          int left2 = widget.Left + 12, width = widget.Width - 24, baseline = widget.Bottom - 15;
+          int boardLeft = widget.Left + 12, width = widget.Width - 24, baseline = widget.Bottom - 15;
           using (SolidBrush board = new SolidBrush(Color.FromArgb(132, 90, 76)))
           using (SolidBrush lip = new SolidBrush(Color.FromArgb(188, 141, 121))) {
-            graphics.FillRectangle(board, left2, baseline, width, 5);
-            graphics.FillRectangle(lip, left2, baseline, width, 1);
+            graphics.FillRectangle(board, boardLeft, baseline, width, 5);
+            graphics.FillRectangle(lip, boardLeft, baseline, width, 1);
             // A shelf with no books skips the spine layout. That layout divides by the sum of the
             // scales, which would be zero with no books.
-            if (shelf.Books.Count == 0) DrawEmptyShelf(graphics, left2, baseline, width);
+            if (shelf.Books.Count == 0) DrawEmptyShelf(graphics, boardLeft, baseline, width);
             else {
               int displayed = SpineCount(shelf.Books.Count);
               double[] weights = shelf.Books.Take(displayed).Select(BookSize).ToArray();
@@ -291,7 +291,7 @@ internal sealed class ShelfList : ListBox {
               // Sets how much of the board the spines fill. With 5 books or fewer it grows with
               // the count (3 books take 3/16 of the width). It is 1/2 up to 10 books, 2/3 up to
               // 20, and the full width beyond that.
-              double usageScale = shelf.Books.Count <= 5 ? displayed / 16.0 :
+              double usageScale = shelf.Books.Count <= 5 ? displayed / (double)Capacity :
                 shelf.Books.Count <= 10 ? .5 : shelf.Books.Count <= 20 ? 2 / 3.0 : 1;
               double shareScale = width * usageScale / scales.Sum(); double used = 0;
               for (int i = 0; i < displayed; i++) {
@@ -315,7 +315,7 @@ internal sealed class ShelfList : ListBox {
                 // midpoint. The books hop up and settle back, and i % 3 varies the peak lift
                 // between 4 and 6 px.
                 int offset = (int)Math.Round(Math.Sin(phase * Math.PI) * (4 + i % 3));
-                int top = baseline - height - offset, x = left2 + (int)Math.Round(used);
+                int top = baseline - height - offset, x = boardLeft + (int)Math.Round(used);
                 used += scales[i] * shareScale;
                 using (SolidBrush book = new SolidBrush(Spines[hash % (uint)Spines.Length])) {
                   graphics.FillRectangle(book, x, top, spine - 2, height);
@@ -360,11 +360,9 @@ internal sealed class ShelfList : ListBox {
       // Level lines crossing all five rays closes the fan into one emblem
       // instead of five unrelated lines.
       for (int radius = 1; radius <= 3; radius++) {
-        int current = radius;
-        // "current" is a copy of the loop variable taken for the lambda. The level lines cross
-        // every ray at 1/4, 2/4 and 3/4 of its length.
+        // The level lines cross every ray at 1/4, 2/4 and 3/4 of its length.
         graphics.DrawLines(ray, directions.Select(direction => new Point(
-          origin.X + direction.X * current / 4, origin.Y + direction.Y * current / 4)).ToArray());
+          origin.X + direction.X * radius / 4, origin.Y + direction.Y * radius / 4)).ToArray());
       }
     }
     using (SolidBrush dust = new SolidBrush(Color.FromArgb(166, 146, 137)))

@@ -229,7 +229,7 @@ internal partial class Bookshelf : Form, IMessageFilter
         int oldSelection = list.SelectedIndex;
         // The snapshot must be taken before change() runs, because change mutates the live shelves
         // and catalog lists in place.
-        BookCatalog updated = Snapshot();
+        BookCatalog previous = Snapshot();
         change();
         // Commit runs the change first, then saves; on a failed save the snapshot taken before the
         // change becomes the catalog again and the list is rebuilt at the old selection, so the
@@ -237,7 +237,7 @@ internal partial class Bookshelf : Form, IMessageFilter
         try { Catalog.Save(path, catalog); }
         catch (Exception error)
         {
-            catalog = updated;
+            catalog = previous;
             RefreshShelves(oldSelection);
             MessageBox.Show(this, T("Не удалось сохранить изменения.\n", "Could not save changes.\n") + error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;
@@ -447,7 +447,7 @@ internal partial class Bookshelf : Form, IMessageFilter
                 MessageBox.Show(dialog, T("Введите непустое и уникальное название.", "Enter a valid unique shelf name."), Text);
                 return;
             }
-            int wasListed = list.SelectedIndex;
+            int selected = list.SelectedIndex;
             // The previous shelf is taken from a fresh snapshot before any field is written, so a
             // failed save can put back the shelf exactly as it was; for a new shelf it stays null
             // and the added entry is removed instead.
@@ -469,7 +469,7 @@ internal partial class Bookshelf : Form, IMessageFilter
             // The shelf is edited in place before Commit, so Commit's change action is empty; its
             // own rollback restores the catalog, and the block below undoes the change to the
             // shelves list.
-            if (!Commit(() => { }, wasListed, closeEditor))
+            if (!Commit(() => { }, selected, closeEditor))
             {
                 if (previous == null) shelves.RemoveAt(shelfIndex);
                 else shelves[shelfIndex] = shelf = previous;
@@ -484,7 +484,7 @@ internal partial class Bookshelf : Form, IMessageFilter
             foreach (Control control in dialog.Controls)
             {
                 Rectangle rect = control.Bounds;
-                int height = control is TextBoxBase && !((TextBoxBase)control).Multiline ? rect.Height : rect.Height * 11 / 10;
+                int height = control is TextBoxBase box && !box.Multiline ? rect.Height : rect.Height * 11 / 10;
                 control.SetBounds(rect.X * 6 / 5, rect.Y * 11 / 10, rect.Width * 6 / 5, height);
             }
         }
