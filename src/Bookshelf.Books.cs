@@ -74,44 +74,44 @@ internal partial class Bookshelf : Form, IMessageFilter {
                             throw new InvalidOperationException(T("Имя файла содержит недопустимые символы.", "The filename contains invalid characters."));
                         }
                         if (newFile != file) {
-                        // Only the letter case changes here, so the file goes through a temporary
-                        // name first and then to the new name. If the second move fails, the file
-                        // is moved back to its original name before the error is rethrown.
-                        if (string.Equals(newFile, file, StringComparison.OrdinalIgnoreCase)) {
-                            string temporary = Path.Combine(directory, "0e950413d0f44b25.pdf");
-                            int index = 0;
-                            while (File.Exists(temporary)) { temporary = Path.Combine(directory, "0e950413d0f44b25_" + (++index).ToString(CultureInfo.InvariantCulture) + ".pdf"); }
-                            File.Move(file, temporary);
-                            try {
-                                File.Move(temporary, newFile);
-                            } catch {
-                                File.Move(temporary, file);
-                                throw;
+                            // Only the letter case changes here, so the file goes through a temporary
+                            // name first and then to the new name. If the second move fails, the file
+                            // is moved back to its original name before the error is rethrown.
+                            if (string.Equals(newFile, file, StringComparison.OrdinalIgnoreCase)) {
+                                string temporary = Path.Combine(directory, "0e950413d0f44b25.pdf");
+                                int index = 0;
+                                while (File.Exists(temporary)) { temporary = Path.Combine(directory, "0e950413d0f44b25_" + (++index).ToString(CultureInfo.InvariantCulture) + ".pdf"); }
+                                File.Move(file, temporary);
+                                try {
+                                    File.Move(temporary, newFile);
+                                } catch {
+                                    File.Move(temporary, file);
+                                    throw;
+                                }
+                                catalog.UpdatePath(file, newFile);
+                            } else {
+                                int index = 0;
+                                // Picks a free name by appending a number, e.g. "Atlas.pdf" exists, so
+                                // "Atlas 1.pdf", then "Atlas 2.pdf". When index reaches 99, a timestamped
+                                // name is tried. If that is also taken, index becomes 100 and the search
+                                // stops with an error.
+                                while (File.Exists(newFile)) {
+                                    newFile = Path.Combine(directory, index == 99 ? "0e950413d0f44b25-" + DateTime.Now.ToString("yyyyMMdd-HHmmssfff") + ".pdf" : title + " " + (++index).ToString(CultureInfo.InvariantCulture) + ".pdf");
+                                    if (index == 100) {
+                                        throw new InvalidOperationException(T("Не удалось выбрать свободное имя файла.", "Could not find a free filename."));
+                                    }
+                                }
+                                File.Move(file, newFile);
+                                // If the catalog update fails, the move is undone so the disk and the
+                                // catalog keep pointing at the same file.
+                                try {
+                                    catalog.UpdatePath(file, newFile);
+                                } catch {
+                                    File.Move(newFile, file);
+                                    throw;
+                                }
                             }
-                            catalog.UpdatePath(file, newFile);
-                        } else {
-                        int index = 0;
-                        // Picks a free name by appending a number, e.g. "Atlas.pdf" exists, so
-                        // "Atlas 1.pdf", then "Atlas 2.pdf". When index reaches 99, a timestamped
-                        // name is tried. If that is also taken, index becomes 100 and the search
-                        // stops with an error.
-                        while (File.Exists(newFile)) {
-                            newFile = Path.Combine(directory, index == 99 ? "0e950413d0f44b25-" + DateTime.Now.ToString("yyyyMMdd-HHmmssfff") + ".pdf" : title + " " + (++index).ToString(CultureInfo.InvariantCulture) + ".pdf");
-                            if (index == 100) {
-                                throw new InvalidOperationException(T("Не удалось выбрать свободное имя файла.", "Could not find a free filename."));
-                            }
-                        }
-                            File.Move(file, newFile);
-							// If the catalog update fails, the move is undone so the disk and the
-							// catalog keep pointing at the same file.
-							try {
-								catalog.UpdatePath(file, newFile);
-							} catch {
-								File.Move(newFile, file);
-								throw;
-							}
-						}
-                        renamed = newFile;
+                            renamed = newFile;
                         }
                     } else {
                         catalog.SetTitle(file, title);
