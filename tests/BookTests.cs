@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using Xunit;
 
 /// <summary>
-/// Edit a title, open a book, store a shelf's PDFs, install an update: J9, J10, J14, J3.
+/// Edit a title, open a book, store a shelf's PDFs, install an update.
 /// </summary>
 public class BookTests {
     private static Action<Form> Title(string title, bool onDisk = false) {
@@ -17,7 +17,7 @@ public class BookTests {
     }
 
     [Fact]
-    public void J9_EditTitleOnDiskTakesAFreeNameAndOnTheShelfKeepsTheFile() {
+    public void EditTitleOnDiskTakesAFreeNameAndOnTheShelfKeepsTheFile() {
         using (Harness harness = new Harness(open: false)) {
             string file = harness.Pdf("old.pdf"), renamed = Path.Combine(harness.Folder, "Atlas 1.pdf");
             harness.Pdf("Atlas.pdf");
@@ -53,7 +53,7 @@ public class BookTests {
     }
 
     [Fact]
-    public void J10_ViewerDrawsEveryPageGoesBackAndFindsAMovedBook() {
+    public void ViewerDrawsEveryPageGoesBackAndFindsAMovedBook() {
         using (Harness harness = new Harness(open: false)) {
             string book = harness.Pdf("three.pdf", 3), found = harness.Pdf("moved/found.pdf", 2);
             string gone = Path.Combine(harness.Folder, "gone.pdf"), broken = Path.Combine(harness.Folder, "broken.pdf");
@@ -84,7 +84,7 @@ public class BookTests {
     }
 
     [Fact]
-    public void J14_StoreCopiesTheShelfsPdfsIntoTheLibraryOnce() {
+    public void StoreCopiesTheShelfsPdfsIntoTheLibraryOnce() {
         using (Harness harness = new Harness(open: false)) {
             string first = harness.Pdf("outside/a.pdf"), second = harness.Pdf("outside/b.pdf"), missing = Path.Combine(harness.Folder, "outside/c.pdf");
             string books = Path.Combine(LibraryLocations.DataDirectory, "Books");
@@ -108,7 +108,7 @@ public class BookTests {
     }
 
     [Fact]
-    public void J3_UpdateRunsThePickedInstallerAfterTheProgramEnds() {
+    public void UpdateRunsThePickedInstallerAfterTheProgramEnds() {
         using (Harness harness = new Harness(open: false))
         using (Timer user = new Timer { Interval = 100 }) {
             string installer = Path.Combine(harness.Folder, "setup.sh"), marker = Path.Combine(harness.Folder, "ran");

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using Xunit;
 
 /// <summary>
-/// Books views and the Delete key: J8, J11, and the sort and search rules.
+/// Books views, the Delete key, and the sort and search rules.
 /// </summary>
 public class BooksViewTests {
     private static BookCatalog FourBooks() {
@@ -37,7 +37,7 @@ public class BooksViewTests {
     }
 
     [Fact]
-    public void J11_BooksShowAsCardsOrRowsFilterScaleAndSelectByDragging() {
+    public void BooksShowAsCardsOrRowsFilterScaleAndSelectByDragging() {
         using (Harness harness = new Harness(FourBooks())) {
             harness.Get<Button[]>("navigation")[1].PerformClick();
             FlowLayoutPanel books = harness.Get<FlowLayoutPanel>("books");
@@ -97,7 +97,7 @@ public class BooksViewTests {
     }
 
     [Fact]
-    public void J8_DeleteKeyRemovesTheSelectionFromTheOpenShelfOrTheLibrary() {
+    public void DeleteKeyRemovesTheSelectionFromTheOpenShelfOrTheLibrary() {
         BookCatalog catalog = FourBooks();
         catalog.ShelvesViewAsList = true;
         using (Harness harness = new Harness(catalog)) {

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using Xunit;
 
 /// <summary>
-/// Home tiles, adding books and moving them between shelves: J12, J13, and the slot rules.
+/// Home tiles, adding books and moving them between shelves, and the slot rules.
 /// </summary>
 public class HomeTests {
     private static string[] Tiles(Harness harness) {
@@ -12,7 +12,7 @@ public class HomeTests {
     }
 
     [Fact]
-    public void J12_HomeTakesBooksAndAShelfSwapsTilesAndRemovesTheSelection() {
+    public void HomeTakesBooksAndAShelfSwapsTilesAndRemovesTheSelection() {
         using (Harness harness = new Harness(ShelfTests.TwoShelves())) {
             string first = harness.Pdf("one.pdf"), second = harness.Pdf("two.pdf");
             using (new Dialogs(Dialogs.Pick(first, second))) harness.Click("homeAddBook");
@@ -56,7 +56,7 @@ public class HomeTests {
     }
 
     [Fact]
-    public void J13_AddBooksToTheOpenShelfAndDropThemOnAnotherShelf() {
+    public void AddBooksToTheOpenShelfAndDropThemOnAnotherShelf() {
         BookCatalog catalog = ShelfTests.TwoShelves();
         catalog.LibraryBooks.AddRange(new[] { "/b/a.pdf", "/b/b.pdf" });
         using (Harness harness = new Harness(catalog)) {

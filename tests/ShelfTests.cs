@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using Xunit;
 
 /// <summary>
-/// New shelf, shelf settings, delete shelf, show on Home: J4, J5, J6, J7.
+/// New shelf, shelf settings, delete shelf, show on Home.
 /// </summary>
 public class ShelfTests {
     internal static BookCatalog TwoShelves(bool asList = true) {
@@ -19,7 +19,7 @@ public class ShelfTests {
     }
 
     [Fact]
-    public void J4_NewShelfIsSavedWithItsSettingsAndRefusesAnEmptyOrUsedName() {
+    public void NewShelfIsSavedWithItsSettingsAndRefusesAnEmptyOrUsedName() {
         using (Harness harness = new Harness(TwoShelves(false))) {
             harness.Get<Button[]>("navigation")[2].PerformClick();
             harness.Click("createShelf");
@@ -52,7 +52,7 @@ public class ShelfTests {
     }
 
     [Fact]
-    public void J5_ShelfSettingsOpenBesideThePointerAndStoreAnEnglishPresetAsItsIndex() {
+    public void ShelfSettingsOpenBesideThePointerAndStoreAnEnglishPresetAsItsIndex() {
         using (Harness harness = new Harness(TwoShelves())) {
             harness.Get<Button[]>("navigation")[2].PerformClick();
             harness.Get<ShelfList>("list").SelectedIndex = 0;
@@ -73,7 +73,7 @@ public class ShelfTests {
     }
 
     [Fact]
-    public void J6_DeleteShelfAsksAndYesRemovesIt() {
+    public void DeleteShelfAsksAndYesRemovesIt() {
         using (Harness harness = new Harness(TwoShelves())) {
             harness.Get<Button[]>("navigation")[2].PerformClick();
             harness.Get<ShelfList>("list").SelectedIndex = 1;
@@ -89,7 +89,7 @@ public class ShelfTests {
     }
 
     [Fact]
-    public void J7_ShowOnHomeFromTheShelfMenuAndRemoveFromHomeAfterAsking() {
+    public void ShowOnHomeFromTheShelfMenuAndRemoveFromHomeAfterAsking() {
         using (Harness harness = new Harness(TwoShelves())) {
             harness.Get<Button[]>("navigation")[2].PerformClick();
             ShelfList list = harness.Get<ShelfList>("list");

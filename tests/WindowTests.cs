@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using Xunit;
 
 /// <summary>
-/// Settings, start and the window's look: J1, J2, J15.
+/// Settings, start and the window's look.
 /// </summary>
 public class WindowTests {
     internal static void SaveSettings(Harness harness, int language, int size, int theme, string save = "Сохранить") {
@@ -20,7 +20,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J1_StartOpensHomeOnANewLibraryAndStopsOnAnUnreadableCatalog() {
+    public void StartOpensHomeOnANewLibraryAndStopsOnAnUnreadableCatalog() {
         using (Harness harness = new Harness(open: false))
         using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 }) {
             Bookshelf started = null; int section = -1;
@@ -54,7 +54,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J2_SettingsSaveAppliesAtOnceCancelKeepsAndAFailedSaveStaysOpen() {
+    public void SettingsSaveAppliesAtOnceCancelKeepsAndAFailedSaveStaysOpen() {
         using (Harness harness = new Harness(new BookCatalog { LibraryBooks = { "/books/a.pdf" } })) {
             harness.Get<Button[]>("navigation")[1].PerformClick();
             Size before = harness.Get<FlowLayoutPanel>("books").Controls[0].Size;
@@ -82,7 +82,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J15_ThemeAndLanguageReachEveryControlMenuAndDialog() {
+    public void ThemeAndLanguageReachEveryControlMenuAndDialog() {
         BookCatalog catalog = new BookCatalog { LibraryBooks = { "/books/a.pdf" }, ShelvesViewAsList = true };
         catalog.Shelves.Add(new Shelf { Name = "Reading", TagIndex = 2, Books = { "/books/a.pdf" } });
         using (Harness harness = new Harness(catalog)) {
